@@ -119,6 +119,13 @@ namespace MosaicOverlayTool
             NativeMethods.RegisterHotKey(_hotkeyWindowHandle, 9003, NativeMethods.MOD_CONTROL | NativeMethods.MOD_SHIFT, NativeMethods.VK_DELETE);
         }
 
+        private void UnregisterGlobalHotkeys()
+        {
+            NativeMethods.UnregisterHotKey(_hotkeyWindowHandle, 9001);
+            NativeMethods.UnregisterHotKey(_hotkeyWindowHandle, 9002);
+            NativeMethods.UnregisterHotKey(_hotkeyWindowHandle, 9003);
+        }
+
         /// <summary>
         /// WM_HOTKEY carries the registered id in wParam; unknown ids and other messages pass
         /// through unhandled.
