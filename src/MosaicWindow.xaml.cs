@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -178,10 +179,11 @@ namespace MosaicOverlayTool
 
             // Geometry is read on the UI thread before the background task starts, so the grab
             // covers the area as it was when the capture was asked for.
-            double left = this.Left;
-            double top = this.Top;
-            double w = this.Width;
-            double h = this.Height;
+            DpiScale dpi = VisualTreeHelper.GetDpi(this);
+            double left = this.Left * dpi.DpiScaleX;
+            double top = this.Top * dpi.DpiScaleY;
+            double w = this.Width * dpi.DpiScaleX;
+            double h = this.Height * dpi.DpiScaleY;
 
             Task.Run(() =>
             {
@@ -201,8 +203,6 @@ namespace MosaicOverlayTool
                             {
                                 using (var g = System.Drawing.Graphics.FromImage(bmp))
                                 {
-                                    // Window units are cast straight to screen pixels, so the
-                                    // copied area matches the panel only at 100% display scaling.
                                     g.CopyFromScreen((int)left, (int)top, 0, 0, new System.Drawing.Size((int)w, (int)h));
                                 }
 
@@ -417,9 +417,8 @@ namespace MosaicOverlayTool
         {
             if (sender is MenuItem item)
             {
-                // The Tag strings use a dot as the decimal separator, which parses as expected
-                // only under a culture that uses a dot.
-                if (double.TryParse(item.Tag?.ToString(), out double opacity))
+                // The Tag strings use a dot as the decimal separator whatever the user's culture.
+                if (double.TryParse(item.Tag?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double opacity))
                 {
                     Opacity = opacity;
                 }
