@@ -20,11 +20,12 @@ namespace MosaicOverlayTool
         /// </summary>
         public static AppSettings Load()
         {
+            string path = SettingsPath;
             try
             {
-                if (File.Exists(SettingsPath))
+                if (File.Exists(path))
                 {
-                    return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new AppSettings();
+                    return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path)) ?? new AppSettings();
                 }
             }
             catch (Exception)
@@ -36,8 +37,9 @@ namespace MosaicOverlayTool
 
         public static void Save(AppSettings settings)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
-            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
+            string path = SettingsPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, JsonSerializer.Serialize(settings));
         }
     }
 }

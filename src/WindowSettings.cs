@@ -1,8 +1,8 @@
 namespace MosaicOverlayTool
 {
     /// <summary>
-    /// One panel of the saved layout. BlockSize and PatternType default to MosaicWindow's own,
-    /// since a new panel sets neither and Pixelate divides by the block size.
+    /// One panel of the saved layout. BlockSize and PatternType default to MosaicWindow's own:
+    /// CreateNewMosaic sets no block size, and Pixelate divides by it.
     /// </summary>
     public class WindowSettings
     {
