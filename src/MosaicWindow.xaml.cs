@@ -131,6 +131,9 @@ namespace MosaicOverlayTool
                 // through.
                 extendedStyle |= NativeMethods.WS_EX_LAYERED; // Ensure layered is kept
                 OverlayBorder.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 20, 20, 20));
+                // Window_MouseLeave leaves the grips alone on a click-through panel, so any shown on
+                // mouse enter are collapsed here.
+                ResizeGrips.Visibility = Visibility.Collapsed;
             }
             else
             {
