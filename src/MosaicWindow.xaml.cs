@@ -175,10 +175,10 @@ namespace MosaicOverlayTool
             if (!IsLoaded || _isCapturing) return;
             _isCapturing = true;
 
-            double prevOpacity = this.Opacity;
-            // The panel is made fully transparent so the screen copy shows what lies beneath it,
-            // not the panel.
-            this.Opacity = 0; 
+            double prevOpacity = MainGrid.Opacity;
+            // The panel's content is made fully transparent so the screen copy shows what lies
+            // beneath it, not the panel; the window's Opacity, which is saved and duplicated, stays.
+            MainGrid.Opacity = 0; 
 
             // Geometry is read on the UI thread before the background task starts, so the grab
             // covers the area as it was when the capture was asked for.
@@ -240,7 +240,7 @@ namespace MosaicOverlayTool
                     {
                         // Opacity and the busy flag are always restored, otherwise a failed
                         // capture would leave the panel invisible and block later captures.
-                        this.Opacity = prevOpacity;
+                        MainGrid.Opacity = prevOpacity;
                         _isCapturing = false;
                     }
                 });
