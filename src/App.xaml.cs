@@ -178,6 +178,9 @@ namespace MosaicOverlayTool
             // style and pattern to a real window handle.
             win.Show();
             _mosaics.Add(win);
+            // A panel closed by the system (Alt+F4) leaves the list too, so it is neither shown
+            // again by a toggle nor saved.
+            win.Closed += (s, e) => _mosaics.Remove(win);
         }
 
         public void CreateNewMosaic(double left, double top)
