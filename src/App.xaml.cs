@@ -264,8 +264,8 @@ namespace MosaicOverlayTool
 
         public void ToggleMosaicsVisibility()
         {
-            // The flag is app-wide, so panels created while hidden still appear visible and the
-            // next toggle hides all of them.
+            // The flag is app-wide, so panels created while hidden still appear visible; the next
+            // toggle shows the hidden ones and the one after hides all of them.
             _mosaicsVisible = !_mosaicsVisible;
             foreach (var win in _mosaics)
             {

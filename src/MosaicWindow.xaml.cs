@@ -147,7 +147,7 @@ namespace MosaicOverlayTool
 
         private void ApplyPatternBrush()
         {
-            // Property setters from the object initializer run before the XAML elements exist.
+            // PatternGrid and the brush resources exist only once InitializeComponent has run.
             if (!IsInitialized) return;
 
             if (_patternType == "Capture")
